@@ -1386,7 +1386,7 @@ namespace AddressableStrings.SensorCore
       Mtx.WaitOne();
 
       int rowCnt = ReadingRows.Count + 1;  // The next row ready for reading
-      ReadingRow row = new ReadingRow(_selectedSensors.ToArray(), rowCnt, _digsPrec, isMultiple: true);
+      ReadingRow row = new ReadingRow(_selectedSensors.ToArray(), rowCnt, _digsPrec, isFirstGen: true);
 
       foreach(byte selAddr in _selectedSensors)
       {
