@@ -922,9 +922,11 @@ namespace AddressableStrings.SensorCore
     public virtual void ClearData()
       {
       DeltaQ = false;
+      Mtx.WaitOne();
       _rowQ.Clear();
       LastRow = null;
       ReadingRows.Clear();
+      Mtx.ReleaseMutex();
       Readings = 0;
       Status = string.Empty;
       DataRecorded = false;
@@ -971,6 +973,7 @@ namespace AddressableStrings.SensorCore
       Mtx.ReleaseMutex();
       Thread.Sleep(50);
       Transport.Dispose();
+      _transport = null;
       if (_loadThread != null) _loadThread.Abort();
       }
 
@@ -1132,14 +1135,14 @@ namespace AddressableStrings.SensorCore
             byte end = byte.Parse(minMax[1]);
 
             if (start < end)
-              for (byte intit = start; intit <= end; intit++)
+              for (int intit = start; intit <= end; intit++)
                 {
-                byteAddrs.Add(intit);
+                byteAddrs.Add((byte)intit);
                 }
             else if (start > end)
-              for (byte intit = start; intit >= end; intit--)
+              for (int intit = start; intit >= end; intit--)
                 {
-                byteAddrs.Add(intit);
+                byteAddrs.Add((byte)intit);
                 }
             else
               byteAddrs.Add(start);
@@ -1264,13 +1267,19 @@ namespace AddressableStrings.SensorCore
 
       Status = "Saving data...";
       sw = new StreamWriter(fs, Encoding.UTF8);
-      sw.WriteLine(_readingRows[0].GetHeader());
+      try
+        {
+        sw.WriteLine(_readingRows[0].GetHeader());
 
-      foreach (ReadingRow row in _readingRows)
-        sw.WriteLine(row.ToString());
+        foreach (ReadingRow row in _readingRows)
+          sw.WriteLine(row.ToString());
 
-      sw.Flush();
-      sw.Close();
+        sw.Flush();
+        }
+      finally
+        {
+        sw.Close();
+        }
       Status = "";
       }
 
@@ -1289,21 +1298,22 @@ namespace AddressableStrings.SensorCore
     }
 
     /// <summary>
-    /// Appends the row at the head of RowQ to the file, creating the file if needed, and writes the
+    /// Appends the newest row of RowQ to the file, creating the file if needed, and writes the
     /// header first when that row is row 1. Errors are logged with the stage reached and then
     /// rethrown to StoreTimerElapsed.
     /// </summary>
     public void SaveTempRow(string fileName)
       {
       string errPhase = "opening file stream";
+      StreamWriter sw = null;
 
       try
         {
         FileStream fs = new FileStream(fileName, System.IO.FileMode.Append, System.IO.FileAccess.Write);
-        StreamWriter sw = new StreamWriter(fs, Encoding.UTF8);
+        sw = new StreamWriter(fs, Encoding.UTF8);
 
         errPhase = "peeking into RowQ";
-        ReadingRow row = _rowQ.Peek();
+        ReadingRow row = _rowQ.Last();
 
         if (row.Row == 1)
           {
@@ -1326,6 +1336,10 @@ namespace AddressableStrings.SensorCore
         {
         WriteToLog("Exception while " + errPhase + ": " + e.Message);
         throw;
+        }
+      finally
+        {
+        if (sw != null) sw.Close();
         }
       }
     /// <summary>
@@ -1635,6 +1649,7 @@ namespace AddressableStrings.SensorCore
       try
         {
         _sensors = 0;
+        _minRdInterval = 0;
 
         if (_addressRange == null || _addressRange.Count == 0)
           {
@@ -1882,11 +1897,19 @@ namespace AddressableStrings.SensorCore
 
             dup.ChangeTimeStamp(nw);   // Makes Stuff Slow - Objects Are Now Slow to instantiate
 
-            _rowQ.Enqueue(dup);
-            dup.PropertyChanged += LastRow_PropertyChanged;
+            Mtx.WaitOne();
+            try
+              {
+              _rowQ.Enqueue(dup);
+              dup.PropertyChanged += LastRow_PropertyChanged;
 
-            errPhase = "saving temp row";
-						SaveTempRow(_tempFile);
+              errPhase = "saving temp row";
+              SaveTempRow(_tempFile);
+              }
+            finally
+              {
+              Mtx.ReleaseMutex();
+              }
             DeltaQ = true;
             }
           }

@@ -14,6 +14,7 @@ namespace TransportReadWrite
     public abstract class ModbusTransportBase : IDisposable
     {
         private readonly IPortManager _port;
+        private bool _disposed;
 
         protected ModbusTransportBase(IPortManager port)
         {
@@ -24,14 +25,16 @@ namespace TransportReadWrite
 
         /// <summary>
         /// Makes up to retries attempts, retryDelay ms apart, and throws the last failure: no reply
-        /// is a TimeoutException, a bad one an IOException. The port opens when it is closed, as it
-        /// is after Dispose. receivedDataSize is the number of data bytes expected, by default two
-        /// for each register asked; flushreceiveBufferBeforeTransaction above 0 drops what came in
-        /// before the query.
+        /// is a TimeoutException, a bad one an IOException. The port opens when it is closed; a
+        /// disposed transport throws ObjectDisposedException. receivedDataSize is the number of data
+        /// bytes expected, by default two for each register asked; flushreceiveBufferBeforeTransaction
+        /// above 0 drops what came in before the query.
         /// </summary>
         public void SendAndReceive(ReadHoldingRegistersQuery query, ModbusResponse response, int retries = 1, int retryDelay = 0,
             int receivedDataSize = 0, int flushreceiveBufferBeforeTransaction = 0)
         {
+            if (_disposed)
+                throw new ObjectDisposedException(nameof(Transport));
             for (int attempt = 1; ; attempt++)
             {
                 try
@@ -53,6 +56,7 @@ namespace TransportReadWrite
 
         public void Dispose()
         {
+            _disposed = true;
             _port.Close();
         }
 

@@ -78,6 +78,10 @@ namespace AddressableStrings.SensorCore.Tests
             Assert.Equal(3, vm.SerialNumbers.Length);
             Assert.Equal("3", vm.SampleInterval);
 
+            Assert.True(vm.CheckAddresses("2-0,254-255"));
+            vm.AddressChanged();
+            Assert.Equal(new byte[] { 2, 1 }, vm.SelectedSensors);
+
             Assert.Equal(3, vm.SetCurrentAddress("4"));
             vm.UpdateDropMetaData(4);
             Assert.Equal(4, vm.CurrentSensorAddress);
