@@ -1135,14 +1135,14 @@ namespace AddressableStrings.SensorCore
             byte end = byte.Parse(minMax[1]);
 
             if (start < end)
-              for (int intit = start; intit <= end; intit++)
+              for (int addr = start; addr <= end; addr++)
                 {
-                byteAddrs.Add((byte)intit);
+                byteAddrs.Add((byte)addr);
                 }
             else if (start > end)
-              for (int intit = start; intit >= end; intit--)
+              for (int addr = start; addr >= end; addr--)
                 {
-                byteAddrs.Add((byte)intit);
+                byteAddrs.Add((byte)addr);
                 }
             else
               byteAddrs.Add(start);
@@ -1180,17 +1180,17 @@ namespace AddressableStrings.SensorCore
         // This is ugly, shouldn't have to manipulate the bytes like this
         ModelNum = ParseModel(System.Text.Encoding.UTF8.GetString(modelResp.Bytes, 0, modelResp.Bytes.Length).Trim('\0'));
 
-        ReadLongRegisterResponse SerialNumResp = new ReadLongRegisterResponse(Int32ByteOrder.LowHigh);
+        ReadLongRegisterResponse longResp = new ReadLongRegisterResponse(Int32ByteOrder.LowHigh);
         ushort leastSig = 9;      // A09 - Load Serial Number from Flash   (521)
-        _transport.SendAndReceive(new ReadLongRegisterQuery(address, leastSig), SerialNumResp, 3, 100);
+        _transport.SendAndReceive(new ReadLongRegisterQuery(address, leastSig), longResp, 3, 100);
 
         // Serial values above 9999999 are stored as 0 rather than rejected, and the node is still
         // built.
-        if (SerialNumResp.Data.Value > 9999999)             //  The new "Suffix" Posbility !!
+        if (longResp.Data.Value > 9999999)             //  The new "Suffix" Posbility !!
           {
 
           Debug.WriteLine($"Invalid {_model} Serial #: {_serialNumber}");
-          WriteToLog($"Invalid {_model} Serial #: {SerialNumResp.Data.Value}");
+          WriteToLog($"Invalid {_model} Serial #: {longResp.Data.Value}");
 
           SerialNumber = 0;
           }
@@ -1198,25 +1198,25 @@ namespace AddressableStrings.SensorCore
           {
           whichCallWasMade = "SerialNumber";
 
-          SerialNumber = SerialNumResp.Data.Value;
+          SerialNumber = longResp.Data.Value;
 
           // The array exists only after ParseAddresses, and DisplayIdx must be a valid slot in it.
           if (_serialNums != null)
             SerialNumbers[DisplayIdx] = SerialNumber;
           }
 
-        SerialNumResp = new ReadLongRegisterResponse(Int32ByteOrder.LowHigh);
+        longResp = new ReadLongRegisterResponse(Int32ByteOrder.LowHigh);
         leastSig = 11;      // A11 - Firmware Version  (65536*11 + 523)
-        _transport.SendAndReceive(new ReadLongRegisterQuery(address, leastSig), SerialNumResp, 3, 100);
+        _transport.SendAndReceive(new ReadLongRegisterQuery(address, leastSig), longResp, 3, 100);
 
         whichCallWasMade = "Firmware";
 
         // HdwrVerMinor is always null unless explicitly set, which happens only if SN > 9999999 (this is the "new" ID now no longer validating S/N)
-        uint blahValue = SerialNumResp.Data.Value;
+        uint versionWord = longResp.Data.Value;
 
         // The 32-bit version word is split into its lower and upper 16 bits, which go to NodeBase
         // in that order; the FWversion and HWversion below are read back from the node.
-        _currentNode = new NodeBase(address, ModelNum, ModelHash[ModelNum], SerialNumber, (ushort)(blahValue & 0xFFFF), (ushort)((blahValue >> 16) & 0xFFFF));
+        _currentNode = new NodeBase(address, ModelNum, ModelHash[ModelNum], SerialNumber, (ushort)(versionWord & 0xFFFF), (ushort)((versionWord >> 16) & 0xFFFF));
 
         FWversion = new Version(CurrentNode.FmwrVerMajor, CurrentNode.FmwrVerMinor);
         HWversion = new Version(CurrentNode.HdwrVerMajor, CurrentNode.HdwrVerMinor);
@@ -1654,7 +1654,7 @@ namespace AddressableStrings.SensorCore
         if (_addressRange == null || _addressRange.Count == 0)
           {
           _addressRange = new List<byte>();
-          for (byte intit = 1; intit < _lastIdx; intit++) _addressRange.Add(intit);
+          for (byte addr = 1; addr < _lastIdx; addr++) _addressRange.Add(addr);
           }
 
         SensorList = GetSensorCount();
