@@ -159,7 +159,7 @@ namespace AddressableStrings.SensorCore
                 // holds one digit count for each numeric property, in order.
                 int i = 0;
                 var type = rd.GetType();
-                var typeName = rd.GetType().Name;
+                var typeName = type.Name;
                 // Fills props and decs by reference for this type name; a null props means the
                 // reading adds no fields.
                 GetPropsForRdng(typeName, ref decs, ref props);

@@ -1070,8 +1070,6 @@ namespace AddressableStrings.SensorCore
       {
       List<byte> sensSelect = new List<byte>();
 
-      byte addr;
-
       // using an 'ugly' test that also selects the first address (VM will catch this)
       if (string.IsNullOrEmpty(addrStr))
         addrStr = SelectedAddress = SensorList[0].ToString();
@@ -1104,7 +1102,6 @@ namespace AddressableStrings.SensorCore
 
       foreach (byte sensor in sensSelect)
         {
-        addr = sensor;
         _serialNums[ix++] = 0u;
         }
 
@@ -1475,10 +1472,8 @@ namespace AddressableStrings.SensorCore
       if (_storeTimer == null)
         return;
 
-      long lastTicks = 0;
       long nowTicks = DateTime.Now.Ticks;
-
-      lastTicks = nowTicks;
+      long lastTicks = nowTicks;
 
       // Busy-waits for up to 5000 ms while a tick is still running, so the timer is not stopped in
       // the middle of storing a row.
@@ -1602,12 +1597,10 @@ namespace AddressableStrings.SensorCore
 
       foreach (byte addr in _addressRange)
         {
-        byte idx = addr;
-
         try
           {
-          GetAddress(idx);
-          count.Add((byte)idx);
+          GetAddress(addr);
+          count.Add(addr);
           hadAnyoneYet = true;
           missingSensors = 0;
           }
@@ -1616,7 +1609,7 @@ namespace AddressableStrings.SensorCore
           if (hadAnyoneYet)
             missingSensors++;  // Don't have anyone yet - don't increment, can have a 40-60 rdoffset!!
 
-          msg = $"Exception in 'GetAddress' at address {idx}: { e.Message }";
+          msg = $"Exception in 'GetAddress' at address {addr}: { e.Message }";
           WriteConsole(msg);
           WriteToLog(msg);
           }
@@ -1916,8 +1909,7 @@ namespace AddressableStrings.SensorCore
         }
       catch (Exception ex)
         {
-				bool fileExists = false;
-				fileExists = File.Exists(_tempFile);
+				bool fileExists = File.Exists(_tempFile);
 				Debug.WriteLine("Error while " + errPhase + " in \"StoreTimerElapsed\": " + ex.Message+", _tempFile="+_tempFile+", Exists? "+ (fileExists?"Yes":"No"));
 				WriteToLog("Error while " + errPhase + " in \"StoreTimerElapsed\": " + ex.Message + ", _tempFile=" + _tempFile + ", Exists? " + (fileExists ? "Yes" : "No"));
 				}
