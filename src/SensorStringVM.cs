@@ -36,7 +36,7 @@ namespace AddressableStrings.SensorCore
 		#region Fields
 
     /// <summary>
-    /// Mode and baud-index constants for callers; nothing in this class reads them.
+    /// RecIndex modes, and a baud index for callers.
     /// </summary>
     public const int B115200 = 1;
     public const int ONE_TIME = 0;
@@ -1549,8 +1549,8 @@ namespace AddressableStrings.SensorCore
       _transport = new Transport(portMgr);
       }
     /// <summary>
-    /// Starts a one-shot recording. RecIndex 0 makes StoreTimerElapsed stop the timer after its
-    /// first tick, and with an interval of 50 that tick comes after 50.
+    /// Starts a one-shot recording. RecIndex ONE_TIME makes StoreTimerElapsed stop the timer after
+    /// its first tick, and with an interval of 50 that tick comes after 50.
     /// </summary>
     protected void DoRecord()
       {
@@ -1558,7 +1558,7 @@ namespace AddressableStrings.SensorCore
 
       Recording = true;
       Status = "Wait...";
-      RecIndex = 0;
+      RecIndex = ONE_TIME;
       StartStoreTimer(50);
       }
 
@@ -1914,9 +1914,9 @@ namespace AddressableStrings.SensorCore
 				WriteToLog("Error while " + errPhase + " in \"StoreTimerElapsed\": " + ex.Message + ", _tempFile=" + _tempFile + ", Exists? " + (fileExists ? "Yes" : "No"));
 				}
 
-			// With RecIndex 0, as DoRecord sets it, the timer stops after this tick and the Record
-			// button is enabled again.
-			if (RecIndex == 0)
+			// With RecIndex ONE_TIME, as DoRecord sets it, the timer stops after this tick and the
+			// Record button is enabled again.
+			if (RecIndex == ONE_TIME)
         {
         _storeTimer.Stop();
         Recording = false;
